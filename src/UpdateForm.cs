@@ -22,7 +22,7 @@ namespace Infamous2Launcher
 			ShowInTaskbar = false;
 
 			Controls.Add(new Label {
-				Text = "A new version is available: " + r.Tag + "   (you have " + Version.Tag + ")",
+				Text = "A new version is available: " + r.Tag + "   (you have v" + AppInfo.Version + ")",
 				Font = new Font("Segoe UI", 11.5f, FontStyle.Bold), Left = 16, Top = 12, Width = 590, Height = 26 });
 			Controls.Add(new Label { Text = r.Name ?? r.Tag, Left = 16, Top = 40, Width = 590, Height = 20,
 				Font = new Font("Segoe UI", 9.5f, FontStyle.Bold) });
