@@ -264,6 +264,45 @@ namespace Infamous2Launcher {
     }
   }
 
+  // -------- setting up game\: the disc linked, the update, the EBOOT and libsre copied --------
+  internal static class GameSetup {
+    // discGame, eboot and libsre as GameFiles.Check accepted them; libsre null keeps the one lifted earlier
+    public static void Import(GameFiles files, State state, string discGame, string updDir, string eboot, string libsre) {
+      string cmd = Path.Combine(Environment.SystemDirectory, "cmd.exe"), o;
+      string link = files.DiscGame;
+      if (!SamePath(discGame, link)) {
+        Directory.CreateDirectory(Path.GetDirectoryName(link));
+        // An earlier setup's junction is removed as a link: rmdir never deletes what it points to,
+        // and it refuses a real folder that still holds files.
+        if (Directory.Exists(link) && Util.Run(cmd, "/c rmdir \"" + link + "\"", out o) != 0)
+          throw new IOException("could not remove the earlier link " + link + ": " + o.Trim());
+        if (Util.Run(cmd, "/c mklink /J \"" + link + "\" \"" + Path.GetFullPath(discGame) + "\"", out o) != 0)
+          throw new IOException("could not link " + link + " to " + discGame + ": " + o.Trim());
+      }
+      // The title id, and so the update's folder name, is read from the disc just linked.
+      string upd = files.UpdateDir;
+      if (!SamePath(updDir, upd)) {
+        if (Directory.Exists(upd)) Directory.Delete(upd, true);
+        CopyDir(updDir, upd);
+      }
+      string target = Path.Combine(upd, @"USRDIR\EBOOT.elf");
+      if (eboot != null && !SamePath(eboot, target)) File.Copy(eboot, target, true);
+      if (libsre != null && !SamePath(libsre, files.LibsrePath)) {
+        Directory.CreateDirectory(Path.GetDirectoryName(files.LibsrePath));
+        File.Copy(libsre, files.LibsrePath, true);
+      }
+      state.Set("files.disc", discGame);
+    }
+    static bool SamePath(string a, string b) {
+      return string.Equals(Path.GetFullPath(a).TrimEnd('\\'), Path.GetFullPath(b).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+    }
+    static void CopyDir(string from, string to) {
+      Directory.CreateDirectory(to);
+      foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)), true);
+      foreach (string d in Directory.GetDirectories(from)) CopyDir(d, Path.Combine(to, Path.GetFileName(d)));
+    }
+  }
+
   // -------- this computer's processor --------
   // The build's code needs AVX2. Windows' own "is this feature present" answer is the one that matters.
   internal static class Cpu {
