@@ -517,7 +517,7 @@ namespace Infamous2Launcher
             long bytes;
             using (var dlg = new DownloadForm(win, zipPath))
             {
-                if (dlg.ShowDialog(this) != DialogResult.OK)
+                if (dlg.ShowDialog(this) != DialogResult.Yes)
                 {
                     Append(dlg.Error != null ? "update: download failed: " + dlg.Error : "update: download cancelled");
                     if (dlg.Error != null) MessageBox.Show(this, "The download failed:\r\n\r\n" + dlg.Error, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
