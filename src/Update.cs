@@ -150,7 +150,7 @@ namespace Infamous2Launcher
 			Directory.CreateDirectory(stageDir);
 			// The trailing \ keeps a sibling folder such as stage2 from passing the prefix test
 			// for stage.
-			var root = Path.GetFullPath(stageDir).TrimEnd('\\') + "\\";
+			var root = Path.GetFullPath(stageDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 			string top = null;
 			using (var fs = File.OpenRead(zip))
 			using (var arc = new System.IO.Compression.ZipArchive(fs, System.IO.Compression.ZipArchiveMode.Read))
@@ -197,7 +197,7 @@ namespace Infamous2Launcher
 		public static UpdatePlan MakePlan(string root, string staged, Action<string> log)
 		{
 			var files = Directory.GetFiles(staged, "*", SearchOption.AllDirectories)
-				.Select(f => f.Substring(staged.Length + 1)).OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList();
+				.Select(f => f.Substring(staged.Length + 1).Replace(Path.DirectorySeparatorChar, '\\')).OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList();
 			var have = new HashSet<string>(files, StringComparer.OrdinalIgnoreCase);
 			// the release's own list of what it puts in the folder: what the install's list holds
 			// beyond it is what this update removes. The new list must match the staged files
