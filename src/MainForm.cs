@@ -152,17 +152,17 @@ namespace Infamous2Launcher
 
             var gbPre = new GroupBox
             {
-                Text = "2. Build tools", Left = 12, Top = 140, Width = 976, Height = 196,
+                Text = "2. Build tools", Left = 12, Top = 140, Width = 976, Height = 217,
                 Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right
             };
-            tblPre.SetBounds(10, 20, 954, 140);
+            tblPre.SetBounds(10, 20, 954, 161);
             tblPre.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             tblPre.ColumnCount = 3;
             tblPre.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 300f));
             tblPre.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             tblPre.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 90f));
             btnRecheck.Text = "Check again";
-            btnRecheck.SetBounds(10, 162, 104, 26);
+            btnRecheck.SetBounds(10, 183, 104, 26);
             btnRecheck.Click += delegate { DetectPrereqs(); RefreshUi(); };
             gbPre.Controls.Add(tblPre);
             gbPre.Controls.Add(btnRecheck);
@@ -170,7 +170,7 @@ namespace Infamous2Launcher
 
             var gbBuild = new GroupBox
             {
-                Text = "3. Build and play", Left = 12, Top = 342, Width = 976, Height = 360,
+                Text = "3. Build and play", Left = 12, Top = 363, Width = 976, Height = 339,
                 Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right
             };
             lblStep.SetBounds(12, 22, 700, 20);
@@ -190,7 +190,7 @@ namespace Infamous2Launcher
             txtLog.Font = new Font("Consolas", 8.5f);
             txtLog.BackColor = Color.FromArgb(24, 24, 24);
             txtLog.ForeColor = Color.Gainsboro;
-            txtLog.SetBounds(12, 72, 952, 278);
+            txtLog.SetBounds(12, 72, 952, 257);
             txtLog.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             gbBuild.Controls.AddRange(
                 new Control[] { lblStep, lblElapsed, bar, txtLog });
