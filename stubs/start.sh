@@ -31,6 +31,4 @@ export PATH="$made/bin:$stubs/bin:$PATH;$stubs/bin"
 export IF2_BASH=${IF2_BASH:-$(command -v bash)}
 launch=(env "ProgramFiles=$stubs/programfiles" "ProgramFiles(x86)=$stubs/programfiles-x86" mono "$run/inFamous2Launcher.exe" "$@")
 if [ -z "${DISPLAY:-}" ]; then launch=(xvfb-run -a "${launch[@]}"); fi
-set +e
-"${launch[@]}"
-exit $?
+exec "${launch[@]}"
