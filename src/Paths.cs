@@ -141,14 +141,14 @@ namespace Infamous2Launcher
                 if (cwd != null) psi.WorkingDirectory = cwd;
                 using (Process p = Process.Start(psi))
                 {
-                    // Standard error is drained asynchronously while standard output is read, so a
-                    // child filling either pipe is not left waiting on the other.
+                    // Both pipes are drained asynchronously while the timeout runs, so a child
+                    // filling either pipe is not left waiting on the other.
                     var err = p.StandardError.ReadToEndAsync();
-                    string o = p.StandardOutput.ReadToEnd();
+                    var o = p.StandardOutput.ReadToEndAsync();
                     // On timeout the process is killed and -1 is returned, the same value as a
                     // launch failure, with output left empty.
                     if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } return -1; }
-                    output = o + err.Result;
+                    output = o.Result + err.Result;
                     return p.ExitCode;
                 }
             }
