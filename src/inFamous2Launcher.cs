@@ -530,9 +530,9 @@ namespace Infamous2Launcher {
     private static string FoundFile(List<Prereq> list, string id) {
       foreach (var it in list) if (it.Id == id && it.Ok && it.Found != null) {
         string path = it.Found;
-        // Everything from the first " (" on is cut off. That removes the " (19.1.5)" that Detect
-        // appends to llvm's Found.
-        int sep = path.IndexOf(" (", StringComparison.Ordinal);     // llvm's Found carries a version suffix
+        // A trailing " (...)" is cut off. That removes the " (19.1.5)" that Detect appends to
+        // llvm's Found, and keeps a folder such as "Program Files (x86)".
+        int sep = path.EndsWith(")") ? path.LastIndexOf(" (", StringComparison.Ordinal) : -1;     // llvm's Found carries a version suffix
         return sep > 0 ? path.Substring(0, sep) : path;
       }
       return null;
@@ -547,7 +547,7 @@ namespace Infamous2Launcher {
       foreach (var it in list)
         if (it.Ok && it.Found != null) {
           string path = it.Found;
-          int sep = path.IndexOf(" (", StringComparison.Ordinal);
+          int sep = path.EndsWith(")") ? path.LastIndexOf(" (", StringComparison.Ordinal) : -1;
           if (sep > 0) path = path.Substring(0, sep);
           if (it.Id == "cmake" || it.Id == "ninja" || it.Id == "python") dirs.Add(Path.GetDirectoryName(path));
           // bash.exe is in <Git>\bin; this adds the sibling cmd folder. For example, C:\Program

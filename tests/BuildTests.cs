@@ -7,7 +7,7 @@ using Xunit;
 namespace Infamous2Launcher.Tests
 {
 	// What Build and play, Continue build and Rebuild rest on: the steps' fingerprints and state,
-	// the toolkit question, a failed step's error lines and the folder check.
+	// the toolkit question, a failed step's error lines, the folder check and the tools handed on.
 	public class BuildTests
 	{
 		static string Root()
@@ -108,6 +108,27 @@ namespace Infamous2Launcher.Tests
 			Assert.Contains("square brackets [ ]", both);
 			Assert.Contains("characters long; above 150", both);
 			Assert.Contains("Move the whole folder somewhere short with plain letters", both);
+		}
+
+		[Fact]
+		public void TheStepsGetTheToolsTheCheckFoundUnderProgramFilesX86()
+		{
+			var list = new List<Prereq> {
+				new Prereq { Id = "git", Ok = true, Found = @"C:\Program Files (x86)\Git\bin\bash.exe" },
+				new Prereq { Id = "llvm", Ok = true, Found = @"C:\Program Files (x86)\LLVM\bin\clang-cl.exe (19.1.5)" } };
+			var psi = new System.Diagnostics.ProcessStartInfo();
+			Prereqs.SetToolEnv(psi, list);
+			Assert.Equal(@"C:\Program Files (x86)\Git\bin\bash.exe", psi.EnvironmentVariables["IF2_BASH"]);
+			Assert.Equal(@"C:\Program Files (x86)\LLVM\bin\clang-cl.exe", psi.EnvironmentVariables["IF2_CLANG_CL"]);
+		}
+
+		[Fact]
+		public void AToolThatHangsIsStoppedAtItsTimeout()
+		{
+			string o;
+			var t = System.Diagnostics.Stopwatch.StartNew();
+			Assert.Equal(-1, Util.Run("sleep", "10", out o, 500));
+			Assert.True(t.ElapsedMilliseconds < 5000);
 		}
 	}
 }
