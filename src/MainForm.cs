@@ -657,6 +657,7 @@ namespace Infamous2Launcher
             // gets an Install or Update button only when the tool is not OK and has a winget id.
             prereqs = Prereqs.Detect(opts);
             tblPre.SuspendLayout();
+            foreach (Control c in tblPre.Controls.Cast<Control>().ToArray()) c.Dispose();
             tblPre.Controls.Clear();
             tblPre.RowStyles.Clear();
             tblPre.RowCount = prereqs.Count;
@@ -1523,55 +1524,57 @@ namespace Infamous2Launcher
                 long saveBytes = 0;
                 foreach (string d in saves) saveBytes += DirBytes(d);
                 FileInfo saveState = NewestSaveState(root);
-                var dlg = new ReportForm(shots.Count, saves.Count, saveBytes,
-                    saveState != null ? saveState.Name : null, saveState != null ? saveState.Length : 0);
-                if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                string prefix = Ps3Files.IsBeta(files.TitleId) ? "eu-report-" : "report-";
-                string name = prefix + DateTime.Now.ToString("yyyyMMdd-HHmmss");
-                string report = SupportReport(root);
-                if (dlg.What.Length > 0) report = "== what happened (the player's words)\r\n" + dlg.What + "\r\n\r\n" + report;
-                File.WriteAllText(Path.Combine(logs, name + ".txt"), report, new UTF8Encoding(false));
-                var extra = new List<KeyValuePair<string, string>>();
-                if (dlg.Shots)
-                    foreach (FileInfo f in shots) extra.Add(new KeyValuePair<string, string>("screenshots/" + f.Name, f.FullName));
-                if (dlg.Saves)
-                    foreach (string d in saves)
-                        foreach (string f in Directory.GetFiles(d, "*", SearchOption.AllDirectories))
-                            extra.Add(new KeyValuePair<string, string>(
-                                "savedata/" + Path.GetFileName(d) + "/" + f.Substring(d.Length).TrimStart('\\').Replace('\\', '/'), f));
-                string zipPath = Path.Combine(logs, name + ".zip");
-                List<string> names = WriteReportZip(root, zipPath, name + ".txt", report, extra);
-                string stateZip = null;
-                if (dlg.State && saveState != null)
+                using (var dlg = new ReportForm(shots.Count, saves.Count, saveBytes,
+                    saveState != null ? saveState.Name : null, saveState != null ? saveState.Length : 0))
                 {
-                    stateZip = Path.Combine(logs, name + "-savestate.zip");
-                    var items = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>(saveState.Name, saveState.FullName) };
-                    string png = Path.ChangeExtension(saveState.FullName, ".png");
-                    if (File.Exists(png)) items.Add(new KeyValuePair<string, string>(Path.GetFileName(png), png));
-                    // The save state goes into its own zip, stored without compression, so the
-                    // report zip stays small enough to attach.
-                    WriteFilesZip(stateZip, items, System.IO.Compression.CompressionLevel.NoCompression);
+                    if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                    string prefix = Ps3Files.IsBeta(files.TitleId) ? "eu-report-" : "report-";
+                    string name = prefix + DateTime.Now.ToString("yyyyMMdd-HHmmss");
+                    string report = SupportReport(root);
+                    if (dlg.What.Length > 0) report = "== what happened (the player's words)\r\n" + dlg.What + "\r\n\r\n" + report;
+                    File.WriteAllText(Path.Combine(logs, name + ".txt"), report, new UTF8Encoding(false));
+                    var extra = new List<KeyValuePair<string, string>>();
+                    if (dlg.Shots)
+                        foreach (FileInfo f in shots) extra.Add(new KeyValuePair<string, string>("screenshots/" + f.Name, f.FullName));
+                    if (dlg.Saves)
+                        foreach (string d in saves)
+                            foreach (string f in Directory.GetFiles(d, "*", SearchOption.AllDirectories))
+                                extra.Add(new KeyValuePair<string, string>(
+                                    "savedata/" + Path.GetFileName(d) + "/" + f.Substring(d.Length).TrimStart('\\').Replace('\\', '/'), f));
+                    string zipPath = Path.Combine(logs, name + ".zip");
+                    List<string> names = WriteReportZip(root, zipPath, name + ".txt", report, extra);
+                    string stateZip = null;
+                    if (dlg.State && saveState != null)
+                    {
+                        stateZip = Path.Combine(logs, name + "-savestate.zip");
+                        var items = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>(saveState.Name, saveState.FullName) };
+                        string png = Path.ChangeExtension(saveState.FullName, ".png");
+                        if (File.Exists(png)) items.Add(new KeyValuePair<string, string>(Path.GetFileName(png), png));
+                        // The save state goes into its own zip, stored without compression, so the
+                        // report zip stays small enough to attach.
+                        WriteFilesZip(stateZip, items, System.IO.Compression.CompressionLevel.NoCompression);
+                    }
+                    long zipBytes = new FileInfo(zipPath).Length;
+                    Append("report saved: logs\\" + name + ".zip (" + names.Count + " file(s), " + zipBytes / 1024 + " KB)"
+                        + (stateZip != null ? " and logs\\" + Path.GetFileName(stateZip) : ""));
+                    OpenFolder(logs, zipPath);
+                    if (dlg.OpenIssue) OpenUrl(IssueUrl(dlg.What, name, zipBytes, stateZip));
+                    string msg = "Saved logs\\" + name + ".zip (" + zipBytes / 1024 + " KB): this report, your newest logs"
+                        + (dlg.Shots && shots.Count > 0 ? ", your F8 screenshots" : "")
+                        + (dlg.Saves && saves.Count > 0 ? ", your game saves" : "")
+                        + ".\r\nYour user folder, user name and PC name are replaced in the logs.\r\n\r\n"
+                        + (dlg.OpenIssue
+                            ? "Drag the .zip into the GitHub issue that just opened (or into a comment on your existing issue)."
+                            : "Drag the .zip into a new GitHub issue or a comment on your existing one.");
+                    // 25 MiB, compared in bytes. The state zip's size below is shown in whole MiB via
+                    // >> 20.
+                    if (zipBytes > 25L * 1024 * 1024)
+                        msg += "\r\n\r\nIt is over GitHub's 25 MB limit: leave out the screenshots or saves, or share it with a link.";
+                    if (stateZip != null)
+                        msg += "\r\n\r\nYour save state is in " + Path.GetFileName(stateZip) + " (" + (new FileInfo(stateZip).Length >> 20)
+                            + " MB), too big for GitHub: upload it to Google Drive, OneDrive or similar and paste the link into the issue.";
+                    MessageBox.Show(this, msg, "Report saved", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
-                long zipBytes = new FileInfo(zipPath).Length;
-                Append("report saved: logs\\" + name + ".zip (" + names.Count + " file(s), " + zipBytes / 1024 + " KB)"
-                    + (stateZip != null ? " and logs\\" + Path.GetFileName(stateZip) : ""));
-                OpenFolder(logs, zipPath);
-                if (dlg.OpenIssue) OpenUrl(IssueUrl(dlg.What, name, zipBytes, stateZip));
-                string msg = "Saved logs\\" + name + ".zip (" + zipBytes / 1024 + " KB): this report, your newest logs"
-                    + (dlg.Shots && shots.Count > 0 ? ", your F8 screenshots" : "")
-                    + (dlg.Saves && saves.Count > 0 ? ", your game saves" : "")
-                    + ".\r\nYour user folder, user name and PC name are replaced in the logs.\r\n\r\n"
-                    + (dlg.OpenIssue
-                        ? "Drag the .zip into the GitHub issue that just opened (or into a comment on your existing issue)."
-                        : "Drag the .zip into a new GitHub issue or a comment on your existing one.");
-                // 25 MiB, compared in bytes. The state zip's size below is shown in whole MiB via
-                // >> 20.
-                if (zipBytes > 25L * 1024 * 1024)
-                    msg += "\r\n\r\nIt is over GitHub's 25 MB limit: leave out the screenshots or saves, or share it with a link.";
-                if (stateZip != null)
-                    msg += "\r\n\r\nYour save state is in " + Path.GetFileName(stateZip) + " (" + (new FileInfo(stateZip).Length >> 20)
-                        + " MB), too big for GitHub: upload it to Google Drive, OneDrive or similar and paste the link into the issue.";
-                MessageBox.Show(this, msg, "Report saved", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception e)
             {
