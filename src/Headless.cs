@@ -388,7 +388,7 @@ internal static class Headless {
 			cancelled = true;
 			try { if (proc != null) Util.KillTree(proc.Id); } catch { }
 		};
-		Say("inFamous2Launcher v0.1.48 (no window): " + root);
+		Say("inFamous2Launcher v" + AppInfo.Version + " (no window): " + root);
 		if (o.Unknown.Count > 0) { Say(Usage); return Fail(EUsage, "unknown argument(s): " + string.Join(" ", o.Unknown)); }
 		string where = MainForm.FolderProblem(root);
 		if (where != null) return Fail(EFolder, where.Replace("\r\n", " "));

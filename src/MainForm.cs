@@ -81,7 +81,7 @@ namespace Infamous2Launcher
             pipe = new Pipeline(root, files);
             state = new State(root);
 
-            Text = "inFamous 2 -- PC launcher v0.1.48";
+            Text = "inFamous 2 -- PC launcher v" + AppInfo.Version;
             Font = new Font("Segoe UI", 9f);
             ClientSize = new Size(1000, 760);
             MinimumSize = new Size(820, 640);
@@ -107,7 +107,7 @@ namespace Infamous2Launcher
             c.Add(title);
             c.Add(sub);
 
-            lblVersion.Text = "launcher v0.1.48";
+            lblVersion.Text = "launcher v" + AppInfo.Version;
             lblVersion.SetBounds(800, 4, 188, 16);
             lblVersion.TextAlign = ContentAlignment.TopRight;
             lblVersion.ForeColor = SystemColors.GrayText;
@@ -298,7 +298,7 @@ namespace Infamous2Launcher
 
         private void OnShown()
         {
-            Append("launcher v0.1.48: " + root);
+            Append("launcher v" + AppInfo.Version + ": " + root);
             if (Updates.OffByEnv) Append("update check: off (INF2L_NO_UPDATE_CHECK=1)");
             else if (state.Get("update.check") == "0") Append("update check: off (\"Check at startup\" is unticked)");
             else CheckForUpdates(false);
@@ -306,7 +306,7 @@ namespace Infamous2Launcher
             ThreadPool.QueueUserWorkItem(delegate { Updates.CleanTemp(); });
             // Recorded on every start right after an update; RefreshUi clears it once the build is
             // up to date.
-            if (opts.Updated != null) state.Set("update.installed", "0.1.48");
+            if (opts.Updated != null) state.Set("update.installed", AppInfo.Version);
             ShowUpdateLog();
             DetectPrereqs();
             RefreshUi();
@@ -323,7 +323,7 @@ namespace Infamous2Launcher
                 BeginInvoke(new Action(delegate
                 {
                     MessageBox.Show(this,
-                        "The launcher was updated to v0.1.48 (from v" + opts.Updated + ").\r\n\r\nThe update changed the port's sources, so the game needs a rebuild: it takes a few minutes. Press \"Continue build\" (or Rebuild).\r\n\r\nYour game files, saves, settings and logs are kept.",
+                        "The launcher was updated to v" + AppInfo.Version + " (from v" + opts.Updated + ").\r\n\r\nThe update changed the port's sources, so the game needs a rebuild: it takes a few minutes. Press \"Continue build\" (or Rebuild).\r\n\r\nYour game files, saves, settings and logs are kept.",
                         "inFamous 2 -- updated", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }));
             }
@@ -332,8 +332,8 @@ namespace Infamous2Launcher
         /// <summary>The updater's record of an update it applied: the result and the last lines of its log.</summary>
         private void ShowUpdateLog()
         {
-            if (opts.Updated != null) Append("updated from v" + opts.Updated + " to v0.1.48");
-            if (opts.UpdateFailed) Append("the update was NOT installed (see below); this is still v0.1.48");
+            if (opts.Updated != null) Append("updated from v" + opts.Updated + " to v" + AppInfo.Version);
+            if (opts.UpdateFailed) Append("the update was NOT installed (see below); this is still v" + AppInfo.Version);
             if (opts.UpdateLog == null) return;
             Append("update log: " + opts.UpdateLog);
             try
@@ -386,17 +386,17 @@ namespace Infamous2Launcher
             }
             if (!Updates.IsNewer(r))
             {
-                Append("update check: v0.1.48 is up to date (latest release: " + r.Tag
+                Append("update check: v" + AppInfo.Version + " is up to date (latest release: " + r.Tag
                     + (r.Draft || r.Prerelease ? ", a draft or pre-release: ignored" : !SemVer.Valid(r.Tag) ? ", not a version number: ignored" : "")
                     + ")");
-                if (manual) MessageBox.Show(this, "You have the latest version (v0.1.48).",
+                if (manual) MessageBox.Show(this, "You have the latest version (v" + AppInfo.Version + ").",
                     Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 latest = null;
                 HideBanner();
                 return;
             }
             latest = r;
-            Append("update available: " + Updates.Title(r) + " (you have v0.1.48)");
+            Append("update available: " + Updates.Title(r) + " (you have v" + AppInfo.Version + ")");
             // A skipped version stays silent only at startup; a manual check still shows it.
             if (!manual && state.Get("update.skip") == r.Version)
             {
@@ -435,7 +435,7 @@ namespace Infamous2Launcher
 
         private void ShowBanner()
         {
-            lblBanner.Text = "Update available: " + Updates.Title(latest) + "   (you have v0.1.48)";
+            lblBanner.Text = "Update available: " + Updates.Title(latest) + "   (you have v" + AppInfo.Version + ")";
             if (banner.Visible) return;
             banner.Visible = true;
             // The window grows by the banner's height so the content keeps its size. bannerGrown
@@ -578,7 +578,7 @@ namespace Infamous2Launcher
 
             plan.Backup = Path.Combine(work, "backup");
             plan.Restart = Path.Combine(root, "inFamous2Launcher.exe");
-            plan.FromVersion = "0.1.48";
+            plan.FromVersion = AppInfo.Version;
             plan.ToVersion = latest.Version;
             plan.Pid = Process.GetCurrentProcess().Id;
             plan.Log = Path.Combine(Updates.TempRoot, "update-" + stamp + ".log");
@@ -1651,7 +1651,7 @@ namespace Infamous2Launcher
             string body = "**What happened**\n\n" + (words.Length > 0 ? words : "(describe what you saw and where in the game)")
                 + "\n\n**Report**\n\nThe launcher saved `" + name + ".zip` (" + zipBytes / 1024 + " KB) in the logs folder: drag it into this box.\n"
                 + (stateZip != null ? "\nMy save state is in `" + Path.GetFileName(stateZip) + "` (too big for GitHub). Link: (paste the Google Drive / OneDrive link here)\n" : "")
-                + "\n**My PC** (launcher 0.1.48)\n\n```\n" + (pc.Length > 0 ? pc : "(no play session yet)\n") + "```\n";
+                + "\n**My PC** (launcher " + AppInfo.Version + ")\n\n```\n" + (pc.Length > 0 ? pc : "(no play session yet)\n") + "```\n";
             return "https://github.example/infamous2-recomp/issues/new?title=" + Uri.EscapeDataString(title) + "&body=" + Uri.EscapeDataString(body);
         }
 
@@ -1684,7 +1684,7 @@ namespace Infamous2Launcher
         {
             var sb = new StringBuilder();
             Action<string> a = delegate(string x) { sb.Append(x).Append("\r\n"); };
-            a("inFamous 2 recomp -- support report (launcher v0.1.48, " + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + ")");
+            a("inFamous 2 recomp -- support report (launcher v" + AppInfo.Version + ", " + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + ")");
             a("Send this file with your issue / beta report. Your user folder, user name and computer name are replaced by");
             a("%USERPROFILE%, %USERNAME% and %COMPUTERNAME%; nothing else personal is in it (read it first if you like).");
             a("");

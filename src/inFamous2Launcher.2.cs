@@ -576,9 +576,8 @@ namespace Infamous2Launcher
 
 		public static bool IsNewer (ReleaseInfo r)
 		{
-			// Drafts, pre-releases and tags that do not parse are never offered. The first
-			// argument is this launcher's version and must match what Report prints.
-			return r != null && !r.Draft && !r.Prerelease && SemVer.Valid (r.Tag) && SemVer.Compare ("0.1.48", r.Tag) < 0;
+			// Drafts, pre-releases and tags that do not parse are never offered.
+			return r != null && !r.Draft && !r.Prerelease && SemVer.Valid (r.Tag) && SemVer.Compare (AppInfo.Version, r.Tag) < 0;
 		}
 
 		public static string Describe (Exception e)
@@ -677,7 +676,7 @@ namespace Infamous2Launcher
 		public static string Report (Options o)
 		{
 			var sb = new StringBuilder ();
-			sb.AppendLine ("launcher version: 0.1.48");
+			sb.AppendLine ("launcher version: " + AppInfo.Version);
 			sb.AppendLine ("api: " + ApiUrl);
 			try {
 				var t0 = DateTime.Now;
