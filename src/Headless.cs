@@ -343,7 +343,7 @@ internal static class Headless {
 		// Staleness is checked only when game files are set up.
 		if (files.Present) { string[] fp; int s = FirstStale(new Pipeline(root, files), new State(root), out fp); if (s < Pipeline.Steps.Length) return Fail(EPlay, "the build is not up to date (next: step " + (s + 1) + ", " + Pipeline.Steps[s].Id + "): run --build first"); }
 		if (GameRunning(root)) return Fail(EPlay, "the game is already running");
-		if (Ps3Files.DiscDataEncrypted(files.DiscGame)) return Fail(EPlay, "Your disc files are still encrypted: the game archives (USRDIR\\cache\\psarc\\*.psarc) don't start with \"PSAR\". This happens when an encrypted disc image (.iso) is unpacked with 7-Zip or WinRAR: the folders look right but the data inside stays encrypted, and the game shows only a black screen after the warning.\r\n\r\nDecrypt the .iso first (PS3Dec with the disc's key, or dump the disc in decrypted / folder form), extract it again, then choose that folder with Choose... under 1. Your game files.".Replace("\r\n\r\n", " "));
+		if (Ps3Files.DiscDataEncrypted(files.DiscGame)) return Fail(EPlay, Ps3Files.EncryptedDiscHelp.Replace("\r\n\r\n", " "));
 		// an install folder made from encrypted game files has to be moved aside first
 		if (Ps3Files.InstallEncrypted(Ps3Files.InstallDir(files.Game, files.TitleId))) return Fail(EPlay, "game\\hdd0\\game\\" + files.TitleId + "_INSTALL was made from encrypted disc files: press Play in the launcher's window once (it offers to move the folder aside), or move it aside yourself");
 		string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");

@@ -1182,7 +1182,7 @@ namespace Infamous2Launcher
                 if (!File.Exists(path) || Ps3Files.KnownLibsre.ContainsKey(Util.Sha1File(path)) || Ps3Files.LibsreModulesMatch(path)) return null;
             }
             catch { return null; }
-            return "Your this libsre.prx is from an older PS3 firmware (its SPURS modules differ from the ones the port uses, so the build would stop at step 6). Install the latest official PS3 firmware (4.92 or newer) in RPCS3, decrypt dev_flash\\sys\\external\\libsre.sprx again (Utilities > Decrypt PS3 Binaries) and choose the new libsre.prx. Then press Build again.";
+            return "Your " + Ps3Files.OldLibsreHelp + " Then press Build again.";
         }
 
         /// <summary>The build step's Windows SDK failures, said plainly.</summary>
@@ -1431,11 +1431,7 @@ namespace Infamous2Launcher
             if (Ps3Files.DiscDataEncrypted(gf.DiscGame))
             {
                 Append("game files: the disc data is encrypted -- not starting the game (see the message)");
-                MessageBox.Show(this,
-                    "Your disc files are still encrypted: the game archives (USRDIR\\cache\\psarc\\*.psarc) don't start with \"PSAR\". "
-                    + "This happens when an encrypted disc image (.iso) is unpacked with 7-Zip or WinRAR: the folders look right but the data inside stays encrypted, "
-                    + "and the game shows only a black screen after the warning.\r\n\r\nDecrypt the .iso first (PS3Dec with the disc's key, or dump the disc in decrypted / folder form), extract it again, then choose that folder with Choose... under 1. Your game files.",
-                    Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(this, Ps3Files.EncryptedDiscHelp, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
             }
             string install = Ps3Files.InstallDir(gf.Game, gf.TitleId);
@@ -1495,7 +1491,7 @@ namespace Infamous2Launcher
             {
                 // Logs of 8 MiB or more are not searched, and a read error counts as no match.
                 return log.Length < 8 * 1024 * 1024
-                    && File.ReadAllText(log.FullName).Contains("[spu] FATAL: this build's lifted SPU code was compiled for");
+                    && File.ReadAllText(log.FullName).Contains(Cpu.FatalMarker);
             }
             catch { return false; }
         }

@@ -46,14 +46,7 @@ namespace Infamous2Launcher
             // do their job without a window and return an exit code.
             if (opt.Help) {
                 Headless.InitConsole();
-                Headless.Say("inFamous2Launcher.exe [--prepare] [--build] [--yes] [--play] [--game <folder>] [--disc <folder>] [--update <folder>]\r\n" +
-                    "                      [--eboot <EBOOT.elf>] [--libsre <libsre.prx | RPCS3 folder>]\r\n" +
-                    "  --prepare  check your game files and set up game\\ (as the window's \"Use these files\")\r\n" +
-                    "  --build    run the build steps that are not up to date (--yes allows the first build's toolkit download)\r\n" +
-                    "  --play     start the game once the build is up to date, and wait for it\r\n" +
-                    "Without any of them the launcher opens its window. Exit codes: 0 done, 1 bad command line, 2 game files missing or\r\n" +
-                    "wrong, 3 setting up game\\ failed, 4 build tools missing, 5 the toolkit download needs --yes, 6 a build step failed,\r\n" +
-                    "7 cannot play, 8 the folder cannot be used; once --play started the game, tools\\run.ps1's exit code.");
+                Headless.Say(Headless.Usage);
                 return 0;
             }
             if (opt.IsHeadless) {

@@ -94,11 +94,8 @@ namespace Infamous2Launcher {
                       + ") -- BETA: European support is new. If anything goes wrong, press "
                       + "Report a problem and send the .zip it saves."));
             else
-              findings.Add(new Finding(Ps3Files.AllowUnknown ? 1 : 2, "Disc: this is " + Ps3Files.EditionOf(title) + ". This build "
-                      + "supports the US edition, BCUS98125, with title update 1.04, and as a beta the "
-                      + "European editions BCES01143 (Europe) and BCES01144 (UK). Russian, German, "
-                      + "Italian, Polish and the other European languages are also available on a US "
-                      + "copy: PC Settings > System > Language edition: Europe."));
+              findings.Add(new Finding(Ps3Files.AllowUnknown ? 1 : 2, "Disc: this is " + Ps3Files.EditionOf(title) + ". "
+                      + Ps3Files.Support));
             if (!Directory.Exists(Path.Combine(dg, "USRDIR")))
               findings.Add(new Finding(2, "Disc: PS3_GAME has no USRDIR folder."));
             else {
@@ -107,14 +104,7 @@ namespace Infamous2Launcher {
               // with a non-null discGame.
               discGame0 = dg;
               if (Ps3Files.DiscDataEncrypted(dg))
-                findings.Add(new Finding(2, "Disc: "
-                        + ("Your disc files are still encrypted: the game archives "
-                        + "(USRDIR\\cache\\psarc\\*.psarc) don't start with \"PSAR\". This happens when an "
-                        + "encrypted disc image (.iso) is unpacked with 7-Zip or WinRAR: the folders look "
-                        + "right but the data inside stays encrypted, and the game shows only a black "
-                        + "screen after the warning.\r\n\r\nDecrypt the .iso first (PS3Dec with the disc's "
-                        + "key, or dump the disc in decrypted / folder form), extract it again, then "
-                        + "choose that folder with Choose... under 1. Your game files.").Replace("\r\n\r\n", " ")));
+                findings.Add(new Finding(2, "Disc: " + Ps3Files.EncryptedDiscHelp.Replace("\r\n\r\n", " ")));
             }
           } catch (Exception ex) { findings.Add(new Finding(2, "Disc: PARAM.SFO unreadable (" + ex.Message + ").")); }
         }
@@ -149,9 +139,7 @@ namespace Infamous2Launcher {
                 findings.Add(new Finding(0, "Update data: patch1, patch3, patch4 and the language texts are there."));
               else
                 findings.Add(new Finding(2, "Update data incomplete (missing " + string.Join(", ", missing.ToArray())
-                        + "): the update folder holds only part of the updates' data. The 1.04 package alone brings only "
-                        + "patch4 and the EBOOT: install EVERY update package in order (1.01, 1.02, 1.03, 1.04 -- in RPCS3: "
-                        + "File > Install Packages/Raps/Edats, select them all), then choose that update folder again."));
+                        + "): " + Ps3Files.IncompleteUpdateHelp));
             }
           } catch (Exception ex) { findings.Add(new Finding(2, "Update: PARAM.SFO unreadable (" + ex.Message + ").")); }
           // This runs outside the try, so USRDIR is looked for even when PARAM.SFO could not be
@@ -195,11 +183,7 @@ namespace Infamous2Launcher {
           else
             findings.Add(new Finding(Ps3Files.AllowUnknown ? 1 : 2, "EBOOT: SHA-1 " + sha.Substring(0, 12)
                 + "... is not the BCUS98125 update 1.04 EBOOT (another edition, or a damaged or "
-                + "wrongly decrypted dump): the build's title hooks would not match it. This build "
-                + "supports the US edition, BCUS98125, with title update 1.04, and as a beta the "
-                + "European editions BCES01143 (Europe) and BCES01144 (UK). Russian, German, "
-                + "Italian, Polish and the other European languages are also available on a US "
-                + "copy: PC Settings > System > Language edition: Europe."));
+                + "wrongly decrypted dump): the build's title hooks would not match it. " + Ps3Files.Support));
           // This test does not depend on the SHA-1 verdict above, so it can add a second finding
           // to the same EBOOT. Only the one SHA-1 named here is exempt from it.
           if (size == 10159776 && sha != "f1c20717d6532dfb27e292a5db6cdf5a3218760b")
@@ -240,10 +224,7 @@ namespace Infamous2Launcher {
             } else if (Ps3Files.LibsreModulesMatch(lp)) {
               findings.Add(new Finding(0, "libsre.prx: decrypted, from another firmware than the tested 4.92; its SPURS modules match (fine)."));
               libsrePath0 = lp;
-            } else findings.Add(new Finding(2, "libsre: this libsre.prx is from an older PS3 firmware (its SPURS "
-                + "modules differ from the ones the port uses, so the build would stop at step 6). Install the latest "
-                + "official PS3 firmware (4.92 or newer) in RPCS3, decrypt dev_flash\\sys\\external\\libsre.sprx again "
-                + "(Utilities > Decrypt PS3 Binaries) and choose the new libsre.prx."));
+            } else findings.Add(new Finding(2, "libsre: " + Ps3Files.OldLibsreHelp));
           }
         }
       }
