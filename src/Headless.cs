@@ -139,7 +139,7 @@ internal static class Headless {
 	// --prepare: find, check and set up the game files
 	static int Prepare(Options o, string root) {
 		GameFiles files = new GameFiles(root);
-		if (GameRunning(root)) return Fail(7, "the game is running from this folder: close it first");
+		if (GameRunning(root)) return Fail(EPlay, "the game is running from this folder: close it first");
 		Progress("prepare", 1, 3, 0.05, "Finding your game files");
 		string disc = o.Disc, upd = o.Update, eboot = o.Eboot, libsre = o.Libsre;
 		if (!string.IsNullOrEmpty(o.Game)) {

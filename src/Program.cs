@@ -52,7 +52,7 @@ namespace Infamous2Launcher
             if (opt.IsHeadless) {
                 if (root != null) return Headless.Run(opt, root);
                 // Exit code 8 matches "the folder cannot be used" in the usage text.
-                Headless.InitConsole(); Headless.Say("ERROR put inFamous2Launcher.exe in the inFamous 2 recomp folder (the one with tools\\build.ps1 and ps3recomp.pin)"); Headless.Say("EXIT 8"); return 8;
+                Headless.InitConsole(); Headless.Say("ERROR put inFamous2Launcher.exe in the inFamous 2 recomp folder (the one with tools\\build.ps1 and ps3recomp.pin)"); Headless.Say("EXIT " + Headless.EFolder); return Headless.EFolder;
             }
             if (root == null)
             {

@@ -166,7 +166,7 @@ namespace Infamous2Launcher {
           if (Ps3Files.KnownEboots.TryGetValue(sha, out known)) {
             // Only this one hash is the target EBOOT. Other known entries pass only when their
             // name contains "beta". Every remaining known entry gets the hard failure below.
-            if (sha == "7814ff1a87d7d3d10bd0e9627dc05ac353ed4162")
+            if (sha == Ps3Files.UsUpdateSha1)
               findings.Add(new Finding(0, "EBOOT: " + known + " (SHA-1 matches)."));
             else if (known.Contains("beta"))
               findings.Add(new Finding(0, "EBOOT: " + known + " (SHA-1 matches); the build finds its "
