@@ -163,19 +163,19 @@ internal static class Headless {
 		Say("INFO libsre.prx: " + (keepLifted ? "none given: keeping the libsre lifted earlier (generated\\prx)" : libsreSrc == null ? "(not found)" : libsre + " (" + libsreSrc + ")"));
 
 		Progress("prepare", 2, 3, 0.15, "Checking your game files");
-		string resDir, resRoot, resPrx;
+		string discGame, ebootPath, libsrePath;
 		// A missing disc or update is passed as "" so Check reports it as a finding.
-		List<GameFiles.Finding> findings = GameFiles.Check(disc ?? "", upd ?? "", eboot, libsre, out resDir, out resRoot, out resPrx);
+		List<GameFiles.Finding> findings = GameFiles.Check(disc ?? "", upd ?? "", eboot, libsre, out discGame, out ebootPath, out libsrePath);
 		if (libsre == null && !keepLifted) findings.Add(new GameFiles.Finding(2, LibsreManual));
 		foreach (GameFiles.Finding f in findings) Say((f.Level == 0 ? "INFO [ok] " : f.Level == 1 ? "WARN " : "ERROR ") + f.Text);
 		// Only level-2 findings stop here; warnings go on to setup.
 		if (findings.Any(fd => fd.Level == 2)) { Say("EXIT " + EFiles); return EFiles; }
 
 		Progress("prepare", 3, 3, 0.30, "Setting up game\\: linking the disc, copying the update (about 230 MB)");
-		try { GameSetup.Import(files, new State(root), resDir, upd, resRoot, keepLifted ? null : resPrx); }
+		try { GameSetup.Import(files, new State(root), discGame, upd, ebootPath, keepLifted ? null : libsrePath); }
 		catch (Exception e) { return Fail(EImport, "could not set up game\\: " + e.Message); }
 		Say("progress 1 Your game files are set up");
-		Say("OK prepare: game files set up in game\\ (disc linked from " + resDir + ")");
+		Say("OK prepare: game files set up in game\\ (disc linked from " + discGame + ")");
 		return Ok;
 	}
 

@@ -810,10 +810,10 @@ namespace Infamous2Launcher
                 string name = "unknown EBOOT";
                 try
                 {
-                    string sha;
+                    string known;
                     // KnownEboots maps a SHA-1 to a name. Any error while hashing leaves "unknown
                     // EBOOT".
-                    if (Ps3Files.KnownEboots.TryGetValue(StateHash(path), out sha)) name = sha;
+                    if (Ps3Files.KnownEboots.TryGetValue(EbootSha1(path), out known)) name = known;
                 }
                 catch { }
                 if (name == "unknown EBOOT" && Ps3Files.IsBeta(files.TitleId))
@@ -888,7 +888,7 @@ namespace Infamous2Launcher
         }
 
         /// <summary>SHA-1 of the target EBOOT, recomputed only when its identity changes.</summary>
-        private string StateHash(string path)
+        private string EbootSha1(string path)
         {
             string id = Util.Identity(path);
             // The stored SHA-1 is reused while Util.Identity returns the same value as before.
@@ -1701,19 +1701,19 @@ namespace Infamous2Launcher
                     + ", VERSION " + (sfo.TryGetValue("VERSION", out v) ? v : "?") + ", APP_VER " + (sfo.TryGetValue("APP_VER", out v) ? v : "?"));
             }
             catch (Exception e) { a("disc PARAM.SFO: " + e.Message); }
-            bool? psar0 = Ps3Files.IsPsar(Path.Combine(g.DiscGame, @"USRDIR\cache\psarc\core.psarc"));
-            string inst0 = Ps3Files.InstallDir(g.Game, g.TitleId);
-            a("disc data (core.psarc): " + (psar0 == null ? "not found" : (psar0.Value ? "decrypted (PSAR)" : "ENCRYPTED -- extract a decrypted copy (issue #9)")));
-            a("game install (" + Path.GetFileName(inst0) + "): " + (!Directory.Exists(inst0) ? "not made yet"
-                : (Ps3Files.InstallEncrypted(inst0) ? "ENCRYPTED -- made from encrypted disc files" : "ok")));
+            bool? psar = Ps3Files.IsPsar(Path.Combine(g.DiscGame, @"USRDIR\cache\psarc\core.psarc"));
+            string install = Ps3Files.InstallDir(g.Game, g.TitleId);
+            a("disc data (core.psarc): " + (psar == null ? "not found" : (psar.Value ? "decrypted (PSAR)" : "ENCRYPTED -- extract a decrypted copy (issue #9)")));
+            a("game install (" + Path.GetFileName(install) + "): " + (!Directory.Exists(install) ? "not made yet"
+                : (Ps3Files.InstallEncrypted(install) ? "ENCRYPTED -- made from encrypted disc files" : "ok")));
             try
             {
-                var up0 = Ps3Files.ParseSfo(Path.Combine(g.UpdateDir, "PARAM.SFO"));
-                string av0;
-                a("update PARAM.SFO: APP_VER " + (up0.TryGetValue("APP_VER", out av0) ? av0 : "?"));
-                List<string> miss0 = Ps3Files.MissingUpdateParts(g.UpdateDir);
-                a("update data (USRDIR\\patch\\psarc): " + (miss0.Count == 0 ? "patch1, patch3, patch4, english_text: ok"
-                    : "MISSING " + string.Join(", ", miss0.ToArray()) + " -- install every update 1.01-1.04 (issue #23)"));
+                var updateSfo = Ps3Files.ParseSfo(Path.Combine(g.UpdateDir, "PARAM.SFO"));
+                string appVer;
+                a("update PARAM.SFO: APP_VER " + (updateSfo.TryGetValue("APP_VER", out appVer) ? appVer : "?"));
+                List<string> missing = Ps3Files.MissingUpdateParts(g.UpdateDir);
+                a("update data (USRDIR\\patch\\psarc): " + (missing.Count == 0 ? "patch1, patch3, patch4, english_text: ok"
+                    : "MISSING " + string.Join(", ", missing.ToArray()) + " -- install every update 1.01-1.04 (issue #23)"));
             }
             catch { a("update PARAM.SFO: none in game\\hdd0\\game\\" + g.TitleId); }
             try
@@ -1836,8 +1836,8 @@ namespace Infamous2Launcher
                 sources.Add(newest(logs.GetFiles("run-*.log").Concat(logs.GetFiles("play-*.log"))));
                 sources.Add(newest(logs.GetFiles("play-*-issues.txt")));
             }
-            FileInfo fm = new FileInfo(Path.Combine(root, "ss_chains.txt"));
-            if (fm.Exists) sources.Add(fm);
+            FileInfo chains = new FileInfo(Path.Combine(root, "ss_chains.txt"));
+            if (chains.Exists) sources.Add(chains);
             if (File.Exists(zipPath)) File.Delete(zipPath);
             using (FileStream fs = new FileStream(zipPath, FileMode.CreateNew))
             {
@@ -1969,12 +1969,12 @@ namespace Infamous2Launcher
         {
             var sb = new StringBuilder();
             sb.AppendLine("root: " + root);
-            string locIssue2 = FolderProblem(root);
-            sb.AppendLine("folder check: " + (locIssue2 == null ? "ok" : locIssue2.Replace("\r\n", " ")));
+            string locIssue = FolderProblem(root);
+            sb.AppendLine("folder check: " + (locIssue == null ? "ok" : locIssue.Replace("\r\n", " ")));
             if (o.Disc != null || o.Update != null || o.Eboot != null)
             {
-                string tid, na, ja;
-                foreach (GameFiles.Finding f in GameFiles.Check(o.Disc, o.Update, o.Eboot, o.Libsre, out tid, out na, out ja))
+                string discGame, ebootPath, libsrePath;
+                foreach (GameFiles.Finding f in GameFiles.Check(o.Disc, o.Update, o.Eboot, o.Libsre, out discGame, out ebootPath, out libsrePath))
                     sb.AppendLine("files " + (f.Level == 0 ? "[ok] " : f.Level == 1 ? "[!]  " : "[x]  ") + f.Text);
             }
             foreach (Prereq p in Prereqs.Detect(o))

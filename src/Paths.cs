@@ -414,13 +414,13 @@ namespace Infamous2Launcher
             int count = BitConverter.ToInt32(b, 16);
             for (int i = 0; i < count; i++)
             {
-                int E = 20 + i * 16;                                  // index entries are 16 bytes
+                int entry = 20 + i * 16;                              // index entries are 16 bytes
                 // Entry layout: 16-bit key offset at +0, format at +2, used data length at +4,
                 // data offset at +12. Both offsets are relative to the tables above.
-                int keyOff = BitConverter.ToUInt16(b, E);
-                int type = BitConverter.ToUInt16(b, E + 2);
-                int len = BitConverter.ToInt32(b, E + 4);
-                int dataOff = BitConverter.ToInt32(b, E + 12);
+                int keyOff = BitConverter.ToUInt16(b, entry);
+                int type = BitConverter.ToUInt16(b, entry + 2);
+                int len = BitConverter.ToInt32(b, entry + 4);
+                int dataOff = BitConverter.ToInt32(b, entry + 12);
                 int nameAt = keyStart + keyOff, end = nameAt;
                 while (end < b.Length && b[end] != 0) end++;
                 string name = Encoding.ASCII.GetString(b, nameAt, end - nameAt);

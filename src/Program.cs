@@ -69,18 +69,18 @@ namespace Infamous2Launcher
             {
                 // Mark every step whose outputs are in place as done, for builds
                 // run with the scripts directly.
-                GameFiles gf0 = new GameFiles(root);
+                GameFiles files = new GameFiles(root);
                 // If the game files are absent, it exits 1 and no state is saved.
-                if (!gf0.Present) return 1;
-                Pipeline pl0 = new Pipeline(root, gf0);
-                State st0 = new State(root);
-                string[] fp0 = pl0.Fingerprints();
+                if (!files.Present) return 1;
+                Pipeline pipe = new Pipeline(root, files);
+                State state = new State(root);
+                string[] fps = pipe.Fingerprints();
                 for (int i = 0; i < Pipeline.Steps.Length; i++)
-                    if (pl0.MarkerOk(i)) { st0.V["done." + Pipeline.Steps[i].Id] = fp0[i];
+                    if (pipe.MarkerOk(i)) { state.V["done." + Pipeline.Steps[i].Id] = fps[i];
                         // Stored as a full path with the trailing backslash trimmed, so a drive
                         // root such as "C:\" is recorded as "C:".
-                        st0.V["root." + Pipeline.Steps[i].Id] = Path.GetFullPath(root).TrimEnd('\\'); }
-                st0.Save();
+                        state.V["root." + Pipeline.Steps[i].Id] = Path.GetFullPath(root).TrimEnd('\\'); }
+                state.Save();
                 return 0;
             }
             if (opt.ReportOut != null)

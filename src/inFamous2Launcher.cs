@@ -115,22 +115,22 @@ namespace Infamous2Launcher {
       if (string.IsNullOrEmpty(update)) {
         findings.Add(new Finding(2, "Update 1.04 folder: not chosen (this port runs update 1.04)."));
       } else {
-        string sfo = Path.Combine(update, "PARAM.SFO");
-        if (!File.Exists(sfo)) {
+        string paramSfo = Path.Combine(update, "PARAM.SFO");
+        if (!File.Exists(paramSfo)) {
           findings.Add(new Finding(2, "Update folder: no PARAM.SFO in " + update
                   + " (choose the update's folder, named after the disc's title id -- BCUS98125, BCES01143, ... -- that holds PARAM.SFO and USRDIR)."));
         } else {
           try {
-            var sfo2 = Ps3Files.ParseSfo(sfo);
+            var sfo = Ps3Files.ParseSfo(paramSfo);
             string appVer;
-            sfo2.TryGetValue("APP_VER", out appVer);
+            sfo.TryGetValue("APP_VER", out appVer);
             if (appVer == "01.04")
               findings.Add(new Finding(0, "Update: APP_VER 01.04."));
             else
               findings.Add(new Finding(2, "Update: APP_VER " + appVer
                       + " -- the port needs update 1.04 (install every update up to 1.04)."));
             string sfoTitle;
-            sfo2.TryGetValue("TITLE_ID", out sfoTitle);
+            sfo.TryGetValue("TITLE_ID", out sfoTitle);
             // The list of required patch parts is checked only for the US title. European updates
             // get only the APP_VER check.
             if (sfoTitle == "BCUS98125") {
@@ -358,12 +358,12 @@ namespace Infamous2Launcher {
       foreach (var cand in new[] { new[] { "py", "-3" }, new[] { "python", "" }, new[] { "python3", "" } }) {
         string exe = Util.FindOnPath(cand[0] + ".exe", p);
         if (exe == null) continue;
-        string o2;
+        string output;
         // The one-liner prints the interpreter's path and then "major.minor", and both lines are
         // required. With an empty cand[1], Trim removes the leading space. Each candidate has 15
         // s.
-        if (Util.Run(exe, (cand[1] + " -c \"import sys;print(sys.executable);print('%d.%d'%sys.version_info[:2])\"").Trim(), out o2, 15000) != 0) continue;
-        string[] lines = o2.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        if (Util.Run(exe, (cand[1] + " -c \"import sys;print(sys.executable);print('%d.%d'%sys.version_info[:2])\"").Trim(), out output, 15000) != 0) continue;
+        string[] lines = output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
         if (lines.Length < 2) continue;
         Version v;
         // Version compares part by part, so "3.9" parses to 3.9 and counts as older than 3.10. A
@@ -434,8 +434,8 @@ namespace Infamous2Launcher {
                                WingetId = "Ninja-build.Ninja", Url = "https://github.com/ninja-build/ninja/releases/latest" };
       ninja.Found = Util.FindOnPath("ninja.exe", p);
       if (ninja.Found == null) {
-        string l2 = Path.Combine(Util.LocalAppData, @"Microsoft\WinGet\Links\ninja.exe");
-        if (File.Exists(l2)) ninja.Found = l2;
+        string link = Path.Combine(Util.LocalAppData, @"Microsoft\WinGet\Links\ninja.exe");
+        if (File.Exists(link)) ninja.Found = link;
       }
       if (ninja.Found == null && vsInst != null) {
         string bundled = Path.Combine(vsInst, @"Common7\IDE\CommonExtensions\Microsoft\CMake\Ninja\ninja.exe");
