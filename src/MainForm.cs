@@ -340,7 +340,7 @@ namespace Infamous2Launcher
             {
                 string[] lines = File.ReadAllLines(opts.UpdateLog);
                 // Only the last 30 lines of the updater's log are shown.
-                foreach (string l in Enumerable.Skip(lines, Math.Max(0, lines.Length - 30))) Append("  | " + l);
+                foreach (string l in lines.Skip(Math.Max(0, lines.Length - 30))) Append("  | " + l);
             }
             catch (Exception e) { Append("  (could not read it: " + e.Message + ")"); }
         }
@@ -831,7 +831,7 @@ namespace Infamous2Launcher
             bool toolsOk = prereqs.Count > 0 && prereqs.All(delegate(Prereq p) { return p.Ok; });
             bool gamerun = game != null;
             btnCancel.Enabled = building;
-            btnRebuild.Enabled = (building || gamerun || !files.Present) ? false : toolsOk;
+            btnRebuild.Enabled = !building && !gamerun && files.Present && toolsOk;
             btnFiles.Enabled = !building && !gamerun;
             btnRecheck.Enabled = !building;
             lnkOldBuild.Visible = false;
@@ -1263,7 +1263,7 @@ namespace Infamous2Launcher
             {
                 lblStep.Text = error;
                 string t;
-                lock (qLock) t = string.Join("\r\n", Enumerable.Skip(tail, Math.Max(0, tail.Count - 25)).ToArray());
+                lock (qLock) t = string.Join("\r\n", tail.Skip(Math.Max(0, tail.Count - 25)).ToArray());
                 MessageBox.Show(this, error + "\r\n\r\nThe last lines of the log:\r\n\r\n" + t
                     + "\r\n\r\nFull log: " + logPath + "\r\n\r\nFix the cause and press Retry: the steps that already finished are not run again. Asking for help? Press Report a problem and attach the .zip it saves.",
                     "Build failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1351,8 +1351,7 @@ namespace Infamous2Launcher
                 // The box is cut back to its last 200 000 characters, half the 400 000 trigger.
                 // The copy therefore happens about once per 200 000 new characters, not on every
                 // flush.
-                string keep = txtLog.Text.Substring(txtLog.TextLength - 200000);
-                txtLog.Text = keep;
+                txtLog.Text = txtLog.Text.Substring(txtLog.TextLength - 200000);
             }
             txtLog.AppendText(sb.ToString());
         }
@@ -1792,11 +1791,11 @@ namespace Infamous2Launcher
                     a("");
                     a("== the first game log (logs\\" + gl.Name + "): its first 60 and last 120 lines");
                     string[] tail = TailOf(gl.FullName, int.MaxValue);
-                    foreach (string l in Enumerable.Take(tail, 60)) a(l);
+                    foreach (string l in tail.Take(60)) a(l);
                     if (tail.Length > 180) a("[...]");
                     // Skipping max(60, length − 120) never repeats a line already shown. 500 lines
                     // give 1-60, "[...]", 381-500; 100 lines give 1-60 then 61-100.
-                    foreach (string l in Enumerable.Skip(tail, Math.Max(60, tail.Length - 120))) a(l);
+                    foreach (string l in tail.Skip(Math.Max(60, tail.Length - 120))) a(l);
                     if (gameLogs.Count > 1)
                     {
                         a("");

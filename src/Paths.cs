@@ -316,7 +316,7 @@ namespace Infamous2Launcher
             bool? ok = IsPsar(Path.Combine(discGame, @"USRDIR\cache\psarc\core.psarc"));
             // Only a readable core.psarc without the PSAR magic counts as encrypted. A missing or
             // unreadable one gives false.
-            return ok == false && ok != null;
+            return ok == false;
         }
 
         public static string InstallDir(string game, string titleId)
@@ -342,10 +342,10 @@ namespace Infamous2Launcher
             bool? a = IsPsar(Path.Combine(installDir, @"USRDIR\cache\psarc\install1\infamous1.psarc_s"));
             // A missing, unreadable or valid first archive falls through to the second. Encryption
             // is reported only for a readable non-PSAR file in either slot.
-            if (a != false || a == null)
+            if (a != false)
             {
                 bool? b = IsPsar(Path.Combine(installDir, @"USRDIR\cache\psarc\install2\infamous2.psarc_s"));
-                return b == false && b != null;
+                return b == false;
             }
             return true;
         }
@@ -470,12 +470,12 @@ namespace Infamous2Launcher
             {
                 // There are three results: null for a missing or unreadable file, false for a file
                 // shorter than 4 bytes or without the magic, true for "PSAR".
-                if (!File.Exists(path)) return (bool?)null;
+                if (!File.Exists(path)) return null;
                 byte[] h = new byte[4];
                 using (FileStream f = File.OpenRead(path)) { if (f.Read(h, 0, 4) < 4) return false; }
                 return h[0] == 'P' && h[1] == 'S' && h[2] == 'A' && h[3] == 'R';
             }
-            catch { return (bool?)null; }
+            catch { return null; }
         }
 
         public static string FindEboot(string usrdir)
