@@ -965,9 +965,9 @@ namespace Infamous2Launcher
             if (Cpu.KnownNoAvx2)
             {
                 Append("processor: " + Cpu.Name + " has no AVX2 (the game needs it)");
-                var r0 = MessageBox.Show(this, Cpu.Help + "\r\n\r\nBuild anyway?",
+                var r = MessageBox.Show(this, Cpu.Help + "\r\n\r\nBuild anyway?",
                     Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
-                if (r0 != DialogResult.Yes) return;
+                if (r != DialogResult.Yes) return;
             }
             try
             {

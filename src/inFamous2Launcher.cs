@@ -111,7 +111,7 @@ namespace Infamous2Launcher {
       }
 
       // the update's PARAM.SFO + EBOOT + resource files
-      string updateEboot0 = null;
+      string updateEboot = null;
       if (string.IsNullOrEmpty(update)) {
         findings.Add(new Finding(2, "Update 1.04 folder: not chosen (this port runs update 1.04)."));
       } else {
@@ -145,12 +145,12 @@ namespace Infamous2Launcher {
           // This runs outside the try, so USRDIR is looked for even when PARAM.SFO could not be
           // parsed.
           if (!Directory.Exists(Path.Combine(update, "USRDIR"))) findings.Add(new Finding(2, "Update folder has no USRDIR."));
-          else updateEboot0 = Ps3Files.FindEboot(Path.Combine(update, "USRDIR"));
+          else updateEboot = Ps3Files.FindEboot(Path.Combine(update, "USRDIR"));
         }
       }
 
       // An EBOOT chosen by hand always wins over the one found in the update's USRDIR.
-      string chosenEboot = !string.IsNullOrEmpty(eboot) ? eboot : updateEboot0;
+      string chosenEboot = !string.IsNullOrEmpty(eboot) ? eboot : updateEboot;
       if (chosenEboot == null) findings.Add(new Finding(2, "Decrypted EBOOT.elf: not found in the update's USRDIR -- choose the EBOOT.elf you decrypted with RPCS3."));
       else if (!File.Exists(chosenEboot)) findings.Add(new Finding(2, "Decrypted EBOOT.elf: " + chosenEboot + " does not exist."));
       else {
